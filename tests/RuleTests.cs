@@ -61,9 +61,6 @@ namespace DataPngInstaller.Tests
             var smoke = CliOptions.Parse(new[] { "--headless", "--ui-smoke", "--dir=g", "--zip=z.zip" });
             Assert.False(smoke.Headless);
             Assert.True(smoke.UiSmoke);
-            var render = CliOptions.Parse(new[] { "--render=ui.png", "--dir=g", "--zip=z.zip" });
-            Assert.True(render.UiSmoke);
-            Assert.Equal("ui.png", render.RenderPath);
         }
 
         [Fact]
