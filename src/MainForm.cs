@@ -327,8 +327,8 @@ namespace DataPngInstaller
         /// <summary>
         /// Runs the job on a background thread so it does not keep the process alive after the
         /// window closes. Exceptions from the job are logged instead of crashing the process. The
-        /// finally block always posts the reset back to the UI thread, so the buttons come back
-        /// after both success and failure.
+        /// finally block posts the reset back to the UI thread, so the buttons come back after both
+        /// success and failure; once the window is closed there is nothing left to reset.
         /// </summary>
         private void Run(Action work)
         {
@@ -344,12 +344,16 @@ namespace DataPngInstaller
                 }
                 finally
                 {
-                    BeginInvoke(new Action(delegate
+                    try
                     {
-                        _running = false;
-                        SetBusy(false);
-                        RefreshState();
-                    }));
+                        BeginInvoke(new Action(delegate
+                        {
+                            _running = false;
+                            SetBusy(false);
+                            RefreshState();
+                        }));
+                    }
+                    catch (InvalidOperationException) { }
                 }
             });
             th.IsBackground = true;
@@ -371,10 +375,11 @@ namespace DataPngInstaller
         private void Log(string msg)
         {
             // A call from the worker re-posts itself asynchronously, so the timestamp reflects
-            // when the UI thread handles it rather than when it was requested.
-            if (InvokeRequired)
+            // when the UI thread handles it rather than when it was requested. Once the window is
+            // closed its handle is gone, and the worker's lines are dropped.
+            if (InvokeRequired || !IsHandleCreated)
             {
-                BeginInvoke(new Action<string>(Log), msg);
+                try { BeginInvoke(new Action<string>(Log), msg); } catch (InvalidOperationException) { }
                 return;
             }
             // Produces lines such as "14:03:07  message" followed by a newline; an empty message

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Security.Principal;
 using System.Text;
 using System.Windows.Forms;
@@ -140,8 +141,9 @@ namespace DataPngInstaller
 
         /// <summary>
         /// Starts a second copy through the shell's runas verb, which asks Windows for elevation,
-        /// and then exits this one. If the start throws, the exception is swallowed and the current
-        /// instance keeps running.
+        /// and then exits this one. The copy gets this one's arguments, each quoted, with quotes
+        /// inside dropped and a trailing backslash doubled so it can't escape the closing quote.
+        /// If the start throws, the exception is swallowed and the current instance keeps running.
         /// </summary>
         public static void RelaunchAsAdmin()
         {
@@ -149,6 +151,9 @@ namespace DataPngInstaller
             {
                 var psi = new ProcessStartInfo(Application.ExecutablePath)
                 {
+                    Arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1)
+                        .Select(a => a.Replace("\"", ""))
+                        .Select(a => "\"" + a + (a.EndsWith("\\") ? "\\" : "") + "\"")),
                     UseShellExecute = true,
                     Verb = "runas"
                 };
