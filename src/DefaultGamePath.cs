@@ -36,7 +36,7 @@ namespace DataPngInstaller
             {
                 try
                 {
-                    if (Directory.Exists(c) && File.Exists(Path.Combine(c, "ROB RUN.exe")))
+                    if (Directory.Exists(c) && File.Exists(Path.Combine(c, Program.GameExe)))
                     {
                         return c;
                     }

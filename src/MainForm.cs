@@ -72,7 +72,7 @@ namespace DataPngInstaller
 
         private void BuildUi()
         {
-            Text = "DataPng 安装器 v1.0";
+            Text = Program.AppTitle + " v" + Program.AppVersion;
             BackColor = Bg;
             ForeColor = TextMain;
             Font = new Font("Microsoft YaHei UI", 9f);
@@ -81,11 +81,11 @@ namespace DataPngInstaller
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
 
-            var title = new Label { Text = "DataPng 安装器", Font = new Font("Microsoft YaHei UI", 15f, FontStyle.Bold), ForeColor = TextMain, AutoSize = true, Location = new Point(28, 22) };
+            var title = new Label { Text = Program.AppTitle, Font = new Font("Microsoft YaHei UI", 15f, FontStyle.Bold), ForeColor = TextMain, AutoSize = true, Location = new Point(28, 22) };
             var sub = new Label { Text = "把 DataPng.zip 解压进游戏目录，仅供本机使用。", ForeColor = TextDim, AutoSize = true, Location = new Point(30, 56) };
             // The right-edge position depends on ClientSize being set above; with a width of 880
             // the label sits at x = 802.
-            var tag = new Label { Text = "v1.0", Font = new Font("Microsoft YaHei UI", 14f, FontStyle.Bold), ForeColor = Accent, AutoSize = true, Location = new Point(ClientSize.Width - 78, 24) };
+            var tag = new Label { Text = "v" + Program.AppVersion, Font = new Font("Microsoft YaHei UI", 14f, FontStyle.Bold), ForeColor = Accent, AutoSize = true, Location = new Point(ClientSize.Width - 78, 24) };
             Controls.Add(title);
             Controls.Add(sub);
             Controls.Add(tag);
@@ -204,7 +204,7 @@ namespace DataPngInstaller
             // An explicit GameDir wins over the search, and an empty string counts as absent. If
             // the search also returns null, a fixed fallback path is shown.
             var def = string.IsNullOrEmpty(_opt.GameDir) ? DefaultGamePath.Find() : _opt.GameDir;
-            _path.Text = def ?? @"E:\SteamLibrary\steamapps\common\Rob Run";
+            _path.Text = def ?? Program.DefaultGameDir;
         }
 
         private void Browse()
@@ -239,7 +239,7 @@ namespace DataPngInstaller
             // This check only affects the wording in the not-extracted branch and never blocks
             // install.
             bool gameOk = System.IO.Directory.Exists(dir) &&
-                          System.IO.File.Exists(Path.Combine(dir, "ROB RUN.exe"));
+                          System.IO.File.Exists(Path.Combine(dir, Program.GameExe));
 
             if (!System.IO.File.Exists(_zipPath))
             {

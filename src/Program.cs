@@ -26,10 +26,10 @@ namespace DataPngInstaller
         public const string TargetFolder = "DataPng";
         public const string GameExe = "ROB RUN.exe";
         /// <summary>
-        /// Last-resort game folder, used by CliOptions.Parse only when DefaultGamePath.Find locates
-        /// nothing. It holds the same path as DefaultGamePath.Fallback.
+        /// Last-resort game folder, used by CliOptions.Parse and MainForm only when
+        /// DefaultGamePath.Find locates nothing. It is DefaultGamePath.Fallback.
         /// </summary>
-        public const string DefaultGameDir = @"E:\SteamLibrary\steamapps\common\Rob Run";
+        public const string DefaultGameDir = DefaultGamePath.Fallback;
 
         [STAThread]
         private static int Main(string[] args)
