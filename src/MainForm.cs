@@ -214,7 +214,7 @@ namespace DataPngInstaller
                 var cur = _path.Text;
                 // Preselects the current text only when it names an existing folder, so a stale or
                 // typed path is not handed to the dialog.
-                if (System.IO.Directory.Exists(cur))
+                if (Directory.Exists(cur))
                 {
                     dlg.SelectedPath = cur;
                 }
@@ -238,10 +238,10 @@ namespace DataPngInstaller
             var target = Installer.TargetDir(dir);
             // This check only affects the wording in the not-extracted branch and never blocks
             // install.
-            bool gameOk = System.IO.Directory.Exists(dir) &&
-                          System.IO.File.Exists(Path.Combine(dir, Program.GameExe));
+            bool gameOk = Directory.Exists(dir) &&
+                          File.Exists(Path.Combine(dir, Program.GameExe));
 
-            if (!System.IO.File.Exists(_zipPath))
+            if (!File.Exists(_zipPath))
             {
                 _state.Text = "缺少压缩包";
                 _state.ForeColor = Danger;
@@ -249,12 +249,12 @@ namespace DataPngInstaller
                 return;
             }
 
-            if (System.IO.Directory.Exists(target) &&
-                System.IO.Directory.EnumerateFiles(target, "*", SearchOption.AllDirectories).Any())
+            if (Directory.Exists(target) &&
+                Directory.EnumerateFiles(target, "*", SearchOption.AllDirectories).Any())
             {
                 // The files are enumerated a second time just to count them; for example, three
                 // files in nested folders would show "target · 3 个文件".
-                var n = System.IO.Directory.EnumerateFiles(target, "*", SearchOption.AllDirectories).Count();
+                var n = Directory.EnumerateFiles(target, "*", SearchOption.AllDirectories).Count();
                 _state.Text = "已解压";
                 _state.ForeColor = Accent;
                 _stateSub.Text = target + " · " + n + " 个文件";
@@ -275,7 +275,7 @@ namespace DataPngInstaller
             // Refreshing before the directory check updates the status even when the install is
             // refused.
             RefreshState();
-            if (!System.IO.Directory.Exists(dir))
+            if (!Directory.Exists(dir))
             {
                 Log("目录不存在: " + dir);
                 return;
@@ -301,7 +301,7 @@ namespace DataPngInstaller
         private void DoUninstall()
         {
             var dir = _path.Text.Trim();
-            if (!System.IO.Directory.Exists(dir))
+            if (!Directory.Exists(dir))
             {
                 Log("目录不存在: " + dir);
                 return;
