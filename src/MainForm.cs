@@ -19,12 +19,12 @@ namespace DataPngInstaller
     internal sealed class MainForm : Form
     {
         /// <summary>
-        /// Palette shared by every control; Panel and Panel2 are two background shades, with Panel2
-        /// used behind the status box and the log.
+        /// Palette shared by every control; Panel and PanelDark are two background shades, with
+        /// PanelDark used behind the status box and the log.
         /// </summary>
         private static readonly Color Bg = Color.FromArgb(18, 19, 21);
         private static readonly Color Panel = Color.FromArgb(30, 31, 34);
-        private static readonly Color Panel2 = Color.FromArgb(24, 25, 28);
+        private static readonly Color PanelDark = Color.FromArgb(24, 25, 28);
         private static readonly Color Accent = Color.FromArgb(0xC6, 0xF2, 0x4E);
         private static readonly Color TextMain = Color.FromArgb(232, 233, 235);
         private static readonly Color TextDim = Color.FromArgb(138, 143, 152);
@@ -121,7 +121,7 @@ namespace DataPngInstaller
 
             // The two state labels are added to this panel, so their locations are relative to it
             // rather than to the form.
-            var statusPanel = new Panel { Location = new Point(30, 176), Size = new Size(ClientSize.Width - 60, 74), BackColor = Panel2 };
+            var statusPanel = new Panel { Location = new Point(30, 176), Size = new Size(ClientSize.Width - 60, 74), BackColor = PanelDark };
             Controls.Add(statusPanel);
             _state = new Label { Text = "未安装", ForeColor = TextMain, Font = new Font("Microsoft YaHei UI", 11f, FontStyle.Bold), AutoSize = true, Location = new Point(16, 12) };
             _stateSub = new Label { Text = "", ForeColor = TextDim, AutoSize = true, Location = new Point(16, 40) };
@@ -149,7 +149,7 @@ namespace DataPngInstaller
                 Multiline = true,
                 ScrollBars = ScrollBars.Vertical,
                 ReadOnly = true,
-                BackColor = Panel2,
+                BackColor = PanelDark,
                 ForeColor = Color.FromArgb(196, 200, 206),
                 BorderStyle = BorderStyle.None,
                 Font = new Font("Consolas", 9f),
